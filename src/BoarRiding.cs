@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
-using Splatform;
 using UnityEngine;
 using UnityEngine.UI;
 using Valheim.UI;

@@ -8,7 +8,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Splatform;
 using UnityEngine;
 using UnityEngine.Rendering;
 
