@@ -145,9 +145,8 @@ namespace UnityEngine
             foreach (Component c in source.Components)
             {
                 if (!c) continue;
-                var clone = (Component)c.CloneRaw();
-                clone._destroyed = false;
-                clone.ResetState();
+                var clone = (Component)Activator.CreateInstance(c.GetType(), true);
+                foreach (FieldInfo field in SerializedFields(c.GetType())) field.SetValue(clone, field.GetValue(c));
                 clone.Attach(copy);
                 if (clone is Transform t) { copy.transform = t; t.ClearHierarchy(); }
                 map[c] = clone;
@@ -158,15 +157,28 @@ namespace UnityEngine
             return copy;
         }
 
+        private static readonly Dictionary<Type, FieldInfo[]> Serialized = new Dictionary<Type, FieldInfo[]>();
+
+        /// <summary>
+        /// The fields a copy takes over, as the engine serializes them: the engine's own component
+        /// state and every public, writable field; other fields start fresh.
+        /// </summary>
+        private static FieldInfo[] SerializedFields(Type type)
+        {
+            if (Serialized.TryGetValue(type, out FieldInfo[] fields)) return fields;
+            var list = new List<FieldInfo>();
+            for (Type t = type; t != null && t != typeof(Component); t = t.BaseType)
+            {
+                bool engine = t.Assembly == typeof(Component).Assembly || t.Namespace == "UnityEngine.UI";
+                list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .Where(f => !f.IsInitOnly && (engine || f.IsPublic)));
+            }
+            return Serialized[type] = list.ToArray();
+        }
+
         private static void Remap(object target, Dictionary<Object, Object> map)
         {
-            for (Type type = target.GetType(); type != null && type != typeof(Component); type = type.BaseType)
-            {
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    field.SetValue(target, RemapValue(field.GetValue(target), map));
-                }
-            }
+            foreach (FieldInfo field in SerializedFields(target.GetType())) field.SetValue(target, RemapValue(field.GetValue(target), map));
         }
 
         private static object RemapValue(object value, Dictionary<Object, Object> map)
@@ -189,7 +201,7 @@ namespace UnityEngine
                     if (value.GetType().IsClass && value.GetType().IsSerializable && !(value is string) && !(value is Delegate) && !(value is IEnumerable))
                     {
                         object clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
-                        foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                        foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
                         {
                             field.SetValue(clone, RemapValue(field.GetValue(clone), map));
                         }
@@ -224,8 +236,6 @@ namespace UnityEngine
             _gameObject?.Components.Remove(this);
         }
 
-        internal object CloneRaw() => MemberwiseClone();
-        internal void ResetState() { _awoken = false; _started = false; _coroutines = null; }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
 

@@ -247,6 +247,7 @@ public class Player : Humanoid
         m_attachPoint = attachPoint;
         m_detachOffset = detachOffset;
         m_moveDir = Vector3.zero;
+        transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
     }
 
     public void AttachStop()
