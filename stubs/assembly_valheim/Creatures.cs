@@ -161,7 +161,10 @@ public class Character : MonoBehaviour, Hoverable
         if (m_body && !m_dead) m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, m_jumpForce, m_body.linearVelocity.z);
     }
 
-    /// <summary>Turns toward the look direction and moves along the move direction at walk or run speed.</summary>
+    /// <summary>
+    /// Turns toward the look direction and moves along the move direction at walk or run speed; a body
+    /// with frozen position is not moved.
+    /// </summary>
     protected virtual void FixedUpdate()
     {
         if (m_dead) return;
@@ -176,7 +179,8 @@ public class Character : MonoBehaviour, Hoverable
             float step = Mathf.Clamp(delta, -m_turnSpeed * dt, m_turnSpeed * dt);
             transform.rotation = Quaternion.Euler(0f, current + step, 0f);
         }
-        if (m_moveDir.sqrMagnitude > 0.0001f)
+        const RigidbodyConstraints frozen = RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionY | RigidbodyConstraints.FreezePositionZ;
+        if (m_moveDir.sqrMagnitude > 0.0001f && !(m_body && (m_body.constraints & frozen) == frozen))
         {
             float speed = IsSwimming() ? m_swimSpeed : m_run ? m_runSpeed : m_speed;
             transform.position += m_moveDir.normalized * speed * dt;
