@@ -38,6 +38,7 @@ public abstract class GameTest : IDisposable
     protected const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     protected readonly GameFixture Game;
     private readonly List<GameObject> _spawned = new List<GameObject>();
+    private readonly List<ZDO> _zdos = new List<ZDO>();
 
     protected GameTest(GameFixture game)
     {
@@ -63,6 +64,7 @@ public abstract class GameTest : IDisposable
         _spawned.Add(go);
         if (tamed) go.GetComponent<Tameable>().Tame();
         if (saddled) go.GetComponent<Tameable>().UseItem(Player, SaddleItem);
+        TrackZdo(go.GetComponent<ZNetView>().GetZDO());
         Engine.Step();
         return go.GetComponent<Character>();
     }
@@ -71,6 +73,13 @@ public abstract class GameTest : IDisposable
     {
         _spawned.Add(go);
         return go;
+    }
+
+    /// <summary>Has Dispose remove the ZDO as well, with its object if one is loaded: for objects that unload or reload.</summary>
+    protected ZDO TrackZdo(ZDO zdo)
+    {
+        _zdos.Add(zdo);
+        return zdo;
     }
 
     protected void Aim(Vector3 point) => Player.SetLookDir(point - (Player.transform.position + Vector3.up * 1.6f));
@@ -133,6 +142,12 @@ public abstract class GameTest : IDisposable
             ZNetView view = go.GetComponent<ZNetView>();
             if (view) view.Destroy();
             else UnityEngine.Object.Destroy(go);
+        }
+        foreach (ZDO zdo in _zdos.Where(z => z.IsValid()))
+        {
+            GameObject loaded = ZNetScene.instance.FindInstance(zdo.m_uid);
+            if (loaded) UnityEngine.Object.Destroy(loaded);
+            ZDOMan.instance.DestroyZDO(zdo);
         }
         Player.transform.position = Vector3.zero;
         Player.SetLookDir(Vector3.forward);
