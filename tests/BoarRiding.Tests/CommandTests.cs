@@ -26,7 +26,6 @@ public sealed class CommandTests : GameTest
     private static string ByNameKey => "RideableBoars.Favourite.ByName.42." + B64("Tester");
     private static Minimap.PinData Pin => Minimap.instance.m_pins.Single(p => p.m_name.StartsWith("Favourite Boar"));
     private static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private static GameObject Following(Character boar) => boar.GetComponent<MonsterAI>().GetFollowTarget();
     private float Xp(Character boar) => Zdo(boar).GetFloat((int)Get(PluginType, "BoarExperienceKey"));
 
@@ -270,7 +269,7 @@ public sealed class CommandTests : GameTest
         Character boar = Favourite(Home + new Vector3(0f, 0f, 3f), saddled: true);
         Choose(Eject);
         Assert.Equal("No other rider is using your boar.", Messages.Last());
-        boar.GetComponent<Tameable>().m_saddle.Interact(Player, false, false);
+        Ride(boar);
         Choose(Eject);
         Assert.Equal("No other rider is using your boar.", Messages.Last());
         Zdo(boar).Set(OwnerKey, 99L);
@@ -284,8 +283,7 @@ public sealed class CommandTests : GameTest
     {
         Character boar = Boar(Home + new Vector3(0f, 0f, 2f), saddled: true);
         Call("ForgetFavourite");
-        boar.GetComponent<Tameable>().m_saddle.Interact(Player, false, false);
-        Engine.Step();
+        Ride(boar);
         PlayerPrefs.Reload();
         string record = PlayerPrefs.GetString(IdKey, string.Empty);
         string[] fields = record.Split('|');

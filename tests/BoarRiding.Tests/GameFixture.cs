@@ -69,6 +69,18 @@ public abstract class GameTest : IDisposable
         return go.GetComponent<Character>();
     }
 
+    /// <summary>Mounts the boar's saddle as the player's use of it would.</summary>
+    protected Sadle Ride(Character boar)
+    {
+        Sadle saddle = boar.GetComponent<Tameable>().m_saddle;
+        saddle.Interact(Player, false, false);
+        Engine.Step();
+        Assert.Same(saddle, Player.GetDoodadController());
+        return saddle;
+    }
+
+    protected static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
+
     protected GameObject Track(GameObject go)
     {
         _spawned.Add(go);

@@ -12,7 +12,6 @@ public sealed class ProgressionTests : GameTest
     private static readonly int BaseHealthKey = "RideableBoars_BaseHealth".GetStableHashCode();
     public ProgressionTests(GameFixture game) : base(game) { }
 
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private static int Level(Character boar) => Zdo(boar).GetInt(LevelKey);
     private static float Xp(Character boar) => Zdo(boar).GetFloat(XpKey);
 
@@ -103,7 +102,7 @@ public sealed class ProgressionTests : GameTest
         boar.GetComponent<Tameable>().SetText("Tusk");
         WithRidingSkill(0f, () =>
         {
-            boar.GetComponent<Tameable>().m_saddle.Interact(Player, false, false);
+            Ride(boar);
             Input.Press(KeyCode.W);
             Engine.RunSeconds(61f, 0.5f);
             Input.Release(KeyCode.W);
@@ -289,9 +288,7 @@ public sealed class ProgressionTests : GameTest
     public void RidingThroughAPortalTakesTheBoarAlongLockedAndRestoresControl()
     {
         Character boar = At(-100f, -220f, saddled: true);
-        Sadle saddle = boar.GetComponent<Tameable>().m_saddle;
-        saddle.Interact(Player, false, false);
-        Engine.Step();
+        Sadle saddle = Ride(boar);
         Vector3 offset = Player.transform.position - boar.transform.position;
         Rigidbody body = boar.GetComponent<Rigidbody>();
         RigidbodyConstraints free = body.constraints;
@@ -315,9 +312,7 @@ public sealed class ProgressionTests : GameTest
     public void APortalThatSendsThePlayerBackRollsTheBoarBack()
     {
         Character boar = At(-100f, -240f, saddled: true);
-        Sadle saddle = boar.GetComponent<Tameable>().m_saddle;
-        saddle.Interact(Player, false, false);
-        Engine.Step();
+        Sadle saddle = Ride(boar);
         Vector3 source = boar.transform.position;
         Assert.True(Player.TeleportTo(new Vector3(20000f, 0f, 0f), Quaternion.identity, true));
         Engine.RunSeconds(1f);

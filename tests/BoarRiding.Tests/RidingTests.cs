@@ -11,15 +11,6 @@ public sealed class RidingTests : GameTest
 
     private static readonly Vector3 Ahead = new Vector3(0f, 0f, 2.5f);
 
-    private Sadle Ride(Character boar)
-    {
-        Sadle saddle = boar.GetComponent<Tameable>().m_saddle;
-        saddle.Interact(Player, false, false);
-        Engine.Step();
-        Assert.Same(saddle, Player.GetDoodadController());
-        return saddle;
-    }
-
     private static Transform Back(Character boar) => boar.transform.Find("BoarSaddleMount/BoarBarebackInteraction");
     private static Component StarSpeed(Character boar) => boar.GetComponentsInChildren<Component>(true).First(c => c.GetType().Name == "BoarStarSpeed");
 

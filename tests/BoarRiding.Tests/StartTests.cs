@@ -11,6 +11,19 @@ public sealed class StartTests : GameTest
     private const string Current = "selvero.rideableboars.cfg";
     public StartTests(GameFixture game) : base(game) { }
 
+    private static string[] StoredConfig(string dir) => File.ReadAllLines(Path.Combine(dir, "BepInEx", "config", Current));
+
+    /// <summary>Starts the host once on this stored config and returns the config it leaves.</summary>
+    private static string[] ConfigAfterStart(string stored)
+    {
+        string dir = NewDir((Current, stored));
+        RunHost(dir, "");
+        return StoredConfig(dir);
+    }
+
+    private static string[] SaddleAndRiderFit(string[] config) =>
+        new[] { ("Saddle Position", "Y"), ("Saddle Position", "Z"), ("Saddle Position", "Scale"), ("Rider Position", "Z") }.Select(k => Value(config, k.Item1, k.Item2)).ToArray();
+
     private static string Value(string[] config, string section, string key)
     {
         string current = string.Empty;
@@ -39,29 +52,25 @@ public sealed class StartTests : GameTest
     [Fact]
     public void StoredOldDefaultsMoveThroughEveryMigrationInOneStart()
     {
-        string dir = NewDir((Current, "[Commands]\nRecall Range = 60\n[Boar Levels]\nBase Experience Required = 100\nHealth Per Level = 0.2\n"
-            + "[Controls]\nRide Bareback = E + LeftShift\nDismount = E + LeftControl\n[Saddle Position]\nY = 0.68\nZ = -0.08\nScale = 0.55\n[Rider Position]\nZ = 0\n"));
-        RunHost(dir, "");
-        string[] config = File.ReadAllLines(Path.Combine(dir, "BepInEx", "config", Current));
+        string[] config = ConfigAfterStart("[Commands]\nRecall Range = 60\n[Boar Levels]\nBase Experience Required = 100\nHealth Per Level = 0.2\n"
+            + "[Controls]\nRide Bareback = E + LeftShift\nDismount = E + LeftControl\n[Saddle Position]\nY = 0.68\nZ = -0.08\nScale = 0.55\n[Rider Position]\nZ = 0\n");
         Assert.Contains("Recall Range = 200", config);
         Assert.Contains("Base Experience Required = 25", config);
         Assert.Contains("Health Per Level = 1", config);
         Assert.Contains("Ride Bareback = E", config);
         Assert.Contains("Dismount = E", config);
-        Assert.Equal(new[] { "1.02", "0.35", "0.36", "0.25" }, new[] { ("Saddle Position", "Y"), ("Saddle Position", "Z"), ("Saddle Position", "Scale"), ("Rider Position", "Z") }.Select(k => Value(config, k.Item1, k.Item2)));
+        Assert.Equal(new[] { "1.02", "0.35", "0.36", "0.25" }, SaddleAndRiderFit(config));
     }
 
     [Fact]
     public void ValuesTheUserChoseAreKeptAndALaterStepStillRuns()
     {
-        string dir = NewDir((Current, "[Commands]\nRecall Range = 61\n[Controls]\nRide Bareback = F + LeftShift\nDismount = E + LeftControl + LeftShift\n"
-            + "[Saddle Position]\nY = 0.9\nZ = 0.1\nScale = 0.42\n[Rider Position]\nZ = 0.4\n"));
-        RunHost(dir, "");
-        string[] config = File.ReadAllLines(Path.Combine(dir, "BepInEx", "config", Current));
+        string[] config = ConfigAfterStart("[Commands]\nRecall Range = 61\n[Controls]\nRide Bareback = F + LeftShift\nDismount = E + LeftControl + LeftShift\n"
+            + "[Saddle Position]\nY = 0.9\nZ = 0.1\nScale = 0.42\n[Rider Position]\nZ = 0.4\n");
         Assert.Contains("Recall Range = 61", config);
         Assert.Contains("Ride Bareback = F + LeftShift", config);
         Assert.Contains("Dismount = E + LeftControl + LeftShift", config);
-        Assert.Equal(new[] { "1.02", "0.35", "0.36", "0.4" }, new[] { ("Saddle Position", "Y"), ("Saddle Position", "Z"), ("Saddle Position", "Scale"), ("Rider Position", "Z") }.Select(k => Value(config, k.Item1, k.Item2)));
+        Assert.Equal(new[] { "1.02", "0.35", "0.36", "0.4" }, SaddleAndRiderFit(config));
     }
 
     [Fact]
@@ -69,11 +78,11 @@ public sealed class StartTests : GameTest
     {
         string fresh = NewDir(("valheim.boarriding.cfg", "[Commands]\nFollow Range = 42\n"));
         Assert.Contains("Migrated the legacy configuration to " + Current + ".", RunHost(fresh, ""));
-        Assert.Contains("Follow Range = 42", File.ReadAllLines(Path.Combine(fresh, "BepInEx", "config", Current)));
+        Assert.Contains("Follow Range = 42", StoredConfig(fresh));
 
         string existing = NewDir(("valheim.boarriding.cfg", "[Commands]\nFollow Range = 42\n"), (Current, "[Commands]\nFollow Range = 30\n"));
         Assert.DoesNotContain("Migrated", RunHost(existing, ""));
-        Assert.Contains("Follow Range = 30", File.ReadAllLines(Path.Combine(existing, "BepInEx", "config", Current)));
+        Assert.Contains("Follow Range = 30", StoredConfig(existing));
     }
 
     [Fact]
