@@ -32,13 +32,9 @@ namespace UnityEngine
         public override int GetHashCode() => _id;
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = (T)Clone(original, position, rotation);
-            return copy;
-        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, position, rotation);
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
 
@@ -52,18 +48,12 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object obj) { }
 
-        private static Object Clone(Object original, Vector3? position = null, Quaternion? rotation = null)
+        /// <summary>Copies the whole GameObject; for a component, returns its counterpart in the copy.</summary>
+        private static Object Clone(Object original, Vector3? position, Quaternion? rotation)
         {
-            if (original is GameObject go) return go.CloneHierarchy(position, rotation);
-            if (original is Component c)
-            {
-                GameObject copy = c.gameObject.CloneHierarchy(position, rotation);
-                int index = c.gameObject.Components.IndexOf(c);
-                return copy.Components[index];
-            }
-            var clone = (Object)original.MemberwiseClone();
-            typeof(Object).GetField(nameof(_id), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(clone, ++_nextId);
-            return clone;
+            GameObject source = original as GameObject ?? ((Component)original).gameObject;
+            GameObject copy = source.CloneHierarchy(position, rotation);
+            return original is Component c ? copy.Components[source.Components.IndexOf(c)] : copy;
         }
     }
 
@@ -274,7 +264,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent => _parent;
-        public int childCount => Children.Count;
 
         internal void ClearHierarchy() { _parent = null; Children = new List<Transform>(); }
 
@@ -339,8 +328,6 @@ namespace UnityEngine
             return current;
         }
 
-        public Transform GetChild(int index) => Children[index];
-
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t._parent)
@@ -365,8 +352,6 @@ namespace UnityEngine
             Engine.Advance(this, coroutine);
             return coroutine;
         }
-
-        public void StopAllCoroutines() => _coroutines?.Clear();
     }
 
     public class ScriptableObject : Object

@@ -32,20 +32,25 @@ namespace UnityEngine
         {
             FrameCount++;
             Time.Advance(dt);
-            List<Component> live = Live();
-            foreach (Component c in live)
+            foreach (Component c in Live())
             {
                 if (!c._started && IsRunning(c)) { c._started = true; Call(c, "Start"); }
             }
-            foreach (Component c in Live()) if (IsRunning(c)) Call(c, "FixedUpdate");
-            foreach (Component c in Live()) if (IsRunning(c)) Call(c, "Update");
+            CallAll("FixedUpdate");
+            CallAll("Update");
             foreach (MonoBehaviour mb in Live().OfType<MonoBehaviour>())
             {
                 if (mb._coroutines == null) continue;
                 foreach (Coroutine co in mb._coroutines.ToArray()) if (IsRunning(mb)) Advance(mb, co);
             }
-            foreach (Component c in Live()) if (IsRunning(c)) Call(c, "LateUpdate");
+            CallAll("LateUpdate");
             Input.EndFrame();
+        }
+
+        /// <summary>Each phase takes a fresh list, so objects created in an earlier phase join this one.</summary>
+        private static void CallAll(string method)
+        {
+            foreach (Component c in Live()) if (IsRunning(c)) Call(c, method);
         }
 
         public static void Run(int frames, float dt = 0.02f)
@@ -200,7 +205,6 @@ namespace UnityEngine
 
         public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out string v) ? v : defaultValue;
         public static void SetString(string key, string value) => Values[key] = value;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
         public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(Values));
         /// <summary>Forgets unsaved values, as a restart of the game would.</summary>
