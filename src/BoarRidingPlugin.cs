@@ -314,7 +314,7 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         if (Mathf.Approximately(BoarExperienceGrowth.Value, 1.2f)) BoarExperienceGrowth.Value = 1.1f;
         if (Mathf.Approximately(BoarRidingDistanceExperience.Value, 2f)) BoarRidingDistanceExperience.Value = 4f;
         if (Mathf.Approximately(BoarRidingTimeExperience.Value, 2f)) BoarRidingTimeExperience.Value = 5f;
-        if (BoarHealthPerLevel.Value <= 0.25f) BoarHealthPerLevel.Value = 1f;
+        if (Mathf.Approximately(BoarHealthPerLevel.Value, 0.25f)) BoarHealthPerLevel.Value = 1f;
         if (Mathf.Approximately(RecallRange.Value, 60f))
         {
             RecallRange.Value = 200f;
@@ -1018,7 +1018,7 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         {
             Tameable animalTameable = animal.GetComponent<Tameable>();
             Character animalCharacter = animal.GetComponent<Character>();
-            bool currentBoar = animalCharacter && IsBoar(animalCharacter) && animalTameable && animalTameable.IsTamed();
+            bool currentBoar = animalCharacter && (IsBoar(animalCharacter) || !_favouriteAnimalIsBoar) && animalTameable && animalTameable.IsTamed();
             // A dead favourite keeps its final saved position; MarkFavouriteDead removes the pin
             // so it is rebuilt with the death label.
             if (currentBoar && animalCharacter.IsDead())
@@ -1048,7 +1048,7 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
                 _favouriteLastKnownPosition = position;
                 _hasFavouriteLastKnownPosition = true;
                 _favouriteAnimalName = animalCharacter.GetHoverName();
-                _favouriteAnimalIsBoar = true;
+                _favouriteAnimalIsBoar = IsBoar(animalCharacter);
             }
         }
         else
@@ -1136,12 +1136,12 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
             _progressionRideTime = 0f;
         }
 
-        // Only frame moves between 0.02 m and 10 m count, and ride time counts only on those
-        // frames, so standing still earns no time experience.
+        // Only frame moves faster than 1 m/s (0.02 m in a 0.02 s frame) and under 10 m count, and
+        // ride time counts only on those frames, so standing still earns no time experience.
         float moved = Vector3.Distance(_progressionLastPosition, riddenBoar.transform.position);
         _progressionLastPosition = riddenBoar.transform.position;
         // Ignore loading corrections and portal teleports.
-        if (moved > 0.02f && moved < 10f)
+        if (moved > 1f * Time.deltaTime && moved < 10f)
         {
             _progressionDistance += moved;
             _progressionRideTime += Time.deltaTime;

@@ -52,7 +52,7 @@ public sealed class StartTests : GameTest
     [Fact]
     public void StoredOldDefaultsMoveThroughEveryMigrationInOneStart()
     {
-        string[] config = ConfigAfterStart("[Commands]\nRecall Range = 60\n[Boar Levels]\nBase Experience Required = 100\nHealth Per Level = 0.2\n"
+        string[] config = ConfigAfterStart("[Commands]\nRecall Range = 60\n[Boar Levels]\nBase Experience Required = 100\nHealth Per Level = 0.25\n"
             + "[Controls]\nRide Bareback = E + LeftShift\nDismount = E + LeftControl\n[Saddle Position]\nY = 0.68\nZ = -0.08\nScale = 0.55\n[Rider Position]\nZ = 0\n");
         Assert.Contains("Recall Range = 200", config);
         Assert.Contains("Base Experience Required = 25", config);
