@@ -688,15 +688,15 @@ namespace BoarRiding
             {
                 return;
             }
-            Sadle[] sadles = __instance.GetComponentsInChildren<Sadle>(true);
-            if (sadles.Length == 0)
+            Sadle[] saddles = __instance.GetComponentsInChildren<Sadle>(true);
+            if (saddles.Length == 0)
             {
                 BoarRidingPlugin.LogError("Spawned boar has no saddle mount.");
                 return;
             }
 
             // Only the first Sadle found, inactive ones included, is used.
-            __instance.m_saddle = sadles[0];
+            __instance.m_saddle = saddles[0];
             if (BoarRidingPlugin.SaddleItemPrefab)
             {
                 __instance.m_saddleItem = BoarRidingPlugin.SaddleItemPrefab.GetComponent<ItemDrop>();

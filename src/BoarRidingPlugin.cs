@@ -330,17 +330,17 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
             Config.Save();
         }
 
-        bool oldShiftOperatorDescription = DismountShortcut.Value.MainKey == KeyCode.E;
+        bool controlEDismount = DismountShortcut.Value.MainKey == KeyCode.E;
         int dismountModifierCount = 0;
         foreach (KeyCode modifier in DismountShortcut.Value.Modifiers)
         {
             dismountModifierCount++;
-            oldShiftOperatorDescription &= modifier == KeyCode.LeftControl;
+            controlEDismount &= modifier == KeyCode.LeftControl;
         }
 
         // Only E with exactly one modifier, Left Control, is reset; any other combination is left
         // unchanged.
-        if (oldShiftOperatorDescription && dismountModifierCount == 1)
+        if (controlEDismount && dismountModifierCount == 1)
         {
             DismountShortcut.Value = new KeyboardShortcut(KeyCode.E);
             Config.Save();
@@ -557,9 +557,9 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         Sadle targetedSaddle = target.GetComponentInParent<Sadle>();
         // The saddle can be removed only while the hover target is the boar's own saddle object,
         // not just the boar's body.
-        bool targetedObject = targetedSaddle && tameable.m_saddle && targetedSaddle == tameable.m_saddle;
+        bool targetsOwnSaddle = targetedSaddle && tameable.m_saddle && targetedSaddle == tameable.m_saddle;
 
-        if (RemoveSaddleShortcut.Value.IsDown() && targetedObject && tameable.IsTamed() && HasSaddle(tameable))
+        if (RemoveSaddleShortcut.Value.IsDown() && targetsOwnSaddle && tameable.IsTamed() && HasSaddle(tameable))
         {
             tameable.DropSaddle(player.transform.position);
             return;
@@ -614,8 +614,8 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         long worldUid = ZNet.instance.GetWorldUID();
         string key = "RideableBoars.Favourite." + worldUid + "." + player.GetPlayerID();
         // The name is Base64-encoded so any characters are valid inside a preference key.
-        string typedPlayerName = Convert.ToBase64String(Encoding.UTF8.GetBytes(player.GetPlayerName() ?? string.Empty));
-        string fallbackKey = "RideableBoars.Favourite.ByName." + worldUid + "." + typedPlayerName;
+        string encodedPlayerName = Convert.ToBase64String(Encoding.UTF8.GetBytes(player.GetPlayerName() ?? string.Empty));
+        string fallbackKey = "RideableBoars.Favourite.ByName." + worldUid + "." + encodedPlayerName;
         // A new world or character gives a new key, so the cached favourite is cleared and loading
         // runs again for that pairing.
         if (!string.Equals(_favouritePreferenceKey, key, StringComparison.Ordinal))
@@ -638,10 +638,10 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         // Loading runs once per key, and only after the player's ZDO is valid, so the server-side
         // copy can take part in the comparison.
         if (_favouriteServerStateSynchronized) return;
-        ZNetView player_znv = player.GetComponent<ZNetView>();
-        if (!player_znv || !player_znv.IsValid()) return;
+        ZNetView playerView = player.GetComponent<ZNetView>();
+        if (!playerView || !playerView.IsValid()) return;
 
-        string serverValue = player_znv.GetZDO().GetString(FavouriteMountStateKey, string.Empty);
+        string serverValue = playerView.GetZDO().GetString(FavouriteMountStateKey, string.Empty);
         string localValue = PlayerPrefs.GetString(key, string.Empty);
         string fallbackValue = PlayerPrefs.GetString(fallbackKey, string.Empty);
         if (!IsFavouriteValueForWorld(serverValue, worldUid, false))
@@ -808,12 +808,12 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         }
 
         _favouriteSavedAtUtcTicks = DateTime.UtcNow.Ticks;
-        string typedName = Convert.ToBase64String(Encoding.UTF8.GetBytes(_favouriteAnimalName ?? string.Empty));
+        string encodedName = Convert.ToBase64String(Encoding.UTF8.GetBytes(_favouriteAnimalName ?? string.Empty));
         // The record is pipe-separated, and the name is Base64 so it cannot contain the separator.
         // The fields are: animal user and ID, boar user and ID, name, x, y and z, UTC ticks, world
         // UID and a dead flag of 1 or 0. An example is
         // "12|34|12|34|<name>|1.5|30|-2|<ticks>|<uid>|0".
-        string stateValue = _lastRiddenAnimal.UserID + "|" + _lastRiddenAnimal.ID + "|" + _lastRiddenBoar.UserID + "|" + _lastRiddenBoar.ID + "|" + typedName;
+        string stateValue = _lastRiddenAnimal.UserID + "|" + _lastRiddenAnimal.ID + "|" + _lastRiddenBoar.UserID + "|" + _lastRiddenBoar.ID + "|" + encodedName;
         if (_hasFavouriteLastKnownPosition)
         {
             stateValue += "|" + _favouriteLastKnownPosition.x.ToString("R", CultureInfo.InvariantCulture) + "|"
@@ -1018,15 +1018,15 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         {
             Tameable animalTameable = animal.GetComponent<Tameable>();
             Character animalCharacter = animal.GetComponent<Character>();
-            bool currentBoar = animalCharacter && (IsBoar(animalCharacter) || !_favouriteAnimalIsBoar) && animalTameable && animalTameable.IsTamed();
+            bool currentFavourite = animalCharacter && (IsBoar(animalCharacter) || !_favouriteAnimalIsBoar) && animalTameable && animalTameable.IsTamed();
             // A dead favourite keeps its final saved position; MarkFavouriteDead removes the pin
             // so it is rebuilt with the death label.
-            if (currentBoar && animalCharacter.IsDead())
+            if (currentFavourite && animalCharacter.IsDead())
             {
                 MarkFavouriteDead(animalCharacter);
                 position = _favouriteLastKnownPosition;
             }
-            else if (!currentBoar)
+            else if (!currentFavourite)
             {
                 if (!_hasFavouriteLastKnownPosition)
                 {
@@ -1334,7 +1334,7 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         // trails half the rider's Riding level. For example, skill factor 0.4 gives a comparable
         // level of 1 + 40 * 0.5 = 21. A level-6 boar then trails by 15, which gives the full bonus
         // of 2. The multiplier becomes 1.25 + 2 = 3.25, so a 4-point award adds 13.
-        float effectiveAmount = Instance.BoarExperienceRate.Value;
+        float effectiveRate = Instance.BoarExperienceRate.Value;
         Player player = Player.m_localPlayer;
         if (player)
         {
@@ -1344,10 +1344,10 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
             float catchUpMultiplier = Mathf.Clamp01(Mathf.Max(0f, comparableRidingLevel - level) / 15f)
                 * Instance.BoarCatchUpMultiplier.Value;
 
-            effectiveAmount += catchUpMultiplier;
+            effectiveRate += catchUpMultiplier;
         }
 
-        float experience = zdo.GetFloat(BoarExperienceKey, 0f) + amount * effectiveAmount;
+        float experience = zdo.GetFloat(BoarExperienceKey, 0f) + amount * effectiveRate;
         bool leveledUp = false;
         float oldMaximumHealth = boar.GetMaxHealth();
         // Experience is banked as a remainder, so one large award can raise several levels. With
@@ -1664,10 +1664,10 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
             // because the ID now points at something else.
             if (candidate.m_uid.Equals(_lastRiddenBoar) && ZNetScene.instance != null)
             {
-                GameObject loafCheck = ZNetScene.instance.FindInstance(candidate.m_uid);
-                Character loafCheckCharacter = loafCheck ? loafCheck.GetComponent<Character>() : null;
-                Tameable loafCheckTameable = loafCheck ? loafCheck.GetComponent<Tameable>() : null;
-                if (loafCheck && (!IsBoar(loafCheckCharacter) || !loafCheckTameable || !loafCheckTameable.IsTamed()))
+                GameObject loaded = ZNetScene.instance.FindInstance(candidate.m_uid);
+                Character loadedCharacter = loaded ? loaded.GetComponent<Character>() : null;
+                Tameable loadedTameable = loaded ? loaded.GetComponent<Tameable>() : null;
+                if (loaded && (!IsBoar(loadedCharacter) || !loadedTameable || !loadedTameable.IsTamed()))
                 {
                     continue;
                 }

@@ -230,8 +230,8 @@ namespace BoarRiding
             {
                 return;
             }
-            Sadle sadle = player.GetDoodadController() as Sadle;
-            if (!BoarRidingPlugin.IsBoar(sadle ? sadle.GetCharacter() : null))
+            Sadle saddle = player.GetDoodadController() as Sadle;
+            if (!BoarRidingPlugin.IsBoar(saddle ? saddle.GetCharacter() : null))
             {
                 return;
             }
@@ -256,8 +256,8 @@ namespace BoarRiding
         {
             Player player = Player.m_localPlayer;
             BoarRidingPlugin plugin = BoarRidingPlugin.Instance;
-            Sadle sadle = player ? player.GetDoodadController() as Sadle : null;
-            Character boar = sadle ? sadle.GetCharacter() : null;
+            Sadle saddle = player ? player.GetDoodadController() as Sadle : null;
+            Character boar = saddle ? saddle.GetCharacter() : null;
             if (!player || plugin == null || !BoarRidingPlugin.IsBoar(boar))
             {
                 // Clearing the state when not mounted means the next mount captures a fresh
@@ -278,9 +278,9 @@ namespace BoarRiding
 
             // A new mount records the rider's boar-local offset at that moment as the stable
             // reference.
-            if (_saddle != sadle)
+            if (_saddle != saddle)
             {
-                _saddle = sadle;
+                _saddle = saddle;
                 _stableRiderLocalPosition = boar.transform.InverseTransformPoint(player.transform.position);
                 _lastFreeRotation = __instance.transform.rotation;
                 _hasRotation = true;
@@ -328,12 +328,12 @@ namespace BoarRiding
             {
                 return;
             }
-            Sadle sadle = __instance.GetDoodadController() as Sadle;
-            if (!sadle)
+            Sadle saddle = __instance.GetDoodadController() as Sadle;
+            if (!saddle)
             {
                 return;
             }
-            Character boar = sadle.GetComponentInParent<Character>();
+            Character boar = saddle.GetComponentInParent<Character>();
             if (!boar || !boar.gameObject.name.StartsWith("Boar", StringComparison.OrdinalIgnoreCase))
             {
                 return;
@@ -341,7 +341,7 @@ namespace BoarRiding
 
             // Riding skill in 0..1 scales jump force from ×0.75 to ×1.25. A skill of 0.5 leaves it
             // at ×1.0.
-            float riding = (float)AccessTools.Method(typeof(Sadle), "GetRiderSkill").Invoke(sadle, null);
+            float riding = (float)AccessTools.Method(typeof(Sadle), "GetRiderSkill").Invoke(saddle, null);
             // The force is raised only around this one Jump call and then restored, so the boar's
             // stored value is unchanged.
             float originalJumpForce = boar.m_jumpForce;
@@ -376,19 +376,19 @@ namespace BoarRiding
             {
                 return;
             }
-            Sadle sadle = __instance.GetDoodadController() as Sadle;
-            if (!sadle)
+            Sadle saddle = __instance.GetDoodadController() as Sadle;
+            if (!saddle)
             {
                 return;
             }
-            Character boar = sadle.GetComponentInParent<Character>();
+            Character boar = saddle.GetComponentInParent<Character>();
             if (!boar || !boar.gameObject.name.StartsWith("Boar", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
-            __state = sadle;
+            __state = saddle;
             _suppressedPlayer = __instance;
-            _suppressedSaddle = sadle;
+            _suppressedSaddle = saddle;
             // The field is cleared so hover logic sees no doodad controller while it runs. The
             // saddle travels to the postfix through __state.
             AccessTools.Field(typeof(Player), "m_doodadController").SetValue(__instance, null);
