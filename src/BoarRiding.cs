@@ -56,7 +56,7 @@ namespace BoarRiding
                 element.Icon.gameObject.SetActive(icon != null);
                 element.Icon.preserveAspect = true;
             }
-            element.Interact = () => (bool)BoarRidingPlugin.Instance && BoarRidingPlugin.Instance.CommandLastBoar(command);
+            element.Interact = () => BoarRidingPlugin.Instance && BoarRidingPlugin.Instance.CommandLastBoar(command);
             element.CloseOnInteract = () => true;
             return element;
         }
@@ -499,7 +499,7 @@ namespace BoarRiding
                 return;
             }
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < BoarRidingPlugin.CustomSaddleVisuals.Length; i++)
             {
                 Transform visual = _saddleMount.Find("BoarSaddleVisual_Custom_" + i);
                 if (visual)
@@ -571,7 +571,7 @@ namespace BoarRiding
     /// <summary>
     /// Registers again after every language change so the mod's keys follow the new language.
     /// </summary>
-    [HarmonyPatch(typeof(Localization), nameof(Localization.SetupLanguage), new System.Type[] { typeof(string) })]
+    [HarmonyPatch(typeof(Localization), nameof(Localization.SetupLanguage), new Type[] { typeof(string) })]
     internal static class BoarLocalizationLanguagePatch { private static void Postfix(Localization __instance, string __0) { BoarRidingPlugin.RegisterLocalization(__instance, __0); } }
 
     [HarmonyPatch(typeof(ZNetScene), "Awake")]
@@ -589,7 +589,7 @@ namespace BoarRiding
     {
         private static bool Prefix(ZNetScene __instance, ZDO zdo, ref GameObject __result)
         {
-            if (__instance == null || zdo == null || zdo.GetPrefab() != "BoarSaddle".GetStableHashCode())
+            if (__instance == null || zdo == null || zdo.GetPrefab() != BoarRidingPlugin.ItemPrefabName.GetStableHashCode())
             {
                 return true;
             }
@@ -642,20 +642,20 @@ namespace BoarRiding
     internal static class ObjectDBAwakePatch { private static void Postfix(ObjectDB __instance) { BoarRidingPlugin.RegisterItemAndRecipe(__instance); } }
     [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
     internal static class ObjectDBCopyPatch { private static void Postfix(ObjectDB __instance) { BoarRidingPlugin.RegisterItemAndRecipe(__instance); } }
-    [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.GetItemPrefab), new System.Type[] { typeof(int) })]
+    [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.GetItemPrefab), new Type[] { typeof(int) })]
     internal static class BoarSaddleItemLookupPatch
     {
         private static void Postfix(int hash, ref GameObject __result)
         {
             // Supplies the saddle only when the normal lookup found nothing.
-            if (!__result && hash == "BoarSaddle".GetStableHashCode() && BoarRidingPlugin.SaddleItemPrefab)
+            if (!__result && hash == BoarRidingPlugin.ItemPrefabName.GetStableHashCode() && BoarRidingPlugin.SaddleItemPrefab)
             {
                 __result = BoarRidingPlugin.SaddleItemPrefab;
             }
         }
     }
 
-    [HarmonyPatch(typeof(ItemDrop.ItemData), "Save", new System.Type[] { typeof(ZPackage) })]
+    [HarmonyPatch(typeof(ItemDrop.ItemData), "Save", new Type[] { typeof(ZPackage) })]
     internal static class BoarSaddleInventorySavePatch
     {
         private static void Prefix(ItemDrop.ItemData __instance)
@@ -751,9 +751,8 @@ namespace BoarRiding
                 return;
             }
 
-            int stars = BoarRidingPlugin.GetBoarProgressionLevel(__instance);
             // The suffix text is fixed English and is not localized.
-            __result += " – Level " + stars;
+            __result += " – Level " + BoarRidingPlugin.GetBoarProgressionLevel(__instance);
         }
     }
 }

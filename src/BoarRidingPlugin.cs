@@ -101,8 +101,8 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
     private float _nextFavouritePinUpdate;
     private float _nextFavouriteHeal;
     private float _nextFavouritePositionSave;
-    private static readonly int FavouriteOwnerKey = ("RideableBoars_FavouriteOwner").GetStableHashCode();
-    private static readonly int FavouriteMountStateKey = ("RideableBoars_FavouriteMountState").GetStableHashCode();
+    private static readonly int FavouriteOwnerKey = "RideableBoars_FavouriteOwner".GetStableHashCode();
+    private static readonly int FavouriteMountStateKey = "RideableBoars_FavouriteMountState".GetStableHashCode();
     private string _favouritePreferenceKey;
     private string _favouriteFallbackPreferenceKey;
     private bool _favouriteServerStateSynchronized;
@@ -112,9 +112,9 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
     private ZRoutedRpc _registeredKickRpc;
     private const string KickRiderRpc = "RideableBoars_KickRider";
 
-    internal static readonly int BoarLevelKey = ("RideableBoars_Level").GetStableHashCode();
-    internal static readonly int BoarExperienceKey = ("RideableBoars_Experience").GetStableHashCode();
-    internal static readonly int BoarBaseHealthKey = ("RideableBoars_BaseHealth").GetStableHashCode();
+    internal static readonly int BoarLevelKey = "RideableBoars_Level".GetStableHashCode();
+    internal static readonly int BoarExperienceKey = "RideableBoars_Experience".GetStableHashCode();
+    internal static readonly int BoarBaseHealthKey = "RideableBoars_BaseHealth".GetStableHashCode();
     private ZDOID _progressionRiddenBoar = ZDOID.None;
     private Vector3 _progressionLastPosition;
     private float _progressionDistance;
@@ -670,7 +670,7 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         }
         else
         {
-            Logger.LogInfo($"No saved favourite mount was found for world {ZNet.instance.GetWorldUID()} and character {player.GetPlayerName()}.");
+            Logger.LogInfo($"No saved favourite mount was found for world {worldUid} and character {player.GetPlayerName()}.");
         }
 
         _favouriteServerStateSynchronized = true;
@@ -1608,7 +1608,7 @@ public sealed class BoarRidingPlugin : BaseUnityPlugin
         ZDO zdo = ZDOMan.instance.GetZDO(_lastRiddenBoar);
         // The stored ID is trusted only while its ZDO is still a Boar prefab; otherwise a match is
         // searched by name, owner and position.
-        if (zdo == null || zdo.GetPrefab() != StringExtensionMethods.GetStableHashCode("Boar"))
+        if (zdo == null || zdo.GetPrefab() != "Boar".GetStableHashCode())
         {
             zdo = TryResolveFavouriteBoarZdo(player);
         }

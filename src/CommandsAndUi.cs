@@ -220,7 +220,7 @@ namespace BoarRiding
             }
             string[] args = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // Only "spawn BoarSaddle" is handled, and any other spawn text goes on to vanilla.
-            if (args.Length < 2 || !args[0].Equals("spawn", StringComparison.OrdinalIgnoreCase) || !args[1].Equals("BoarSaddle", StringComparison.OrdinalIgnoreCase))
+            if (args.Length < 2 || !args[0].Equals("spawn", StringComparison.OrdinalIgnoreCase) || !args[1].Equals(BoarRidingPlugin.ItemPrefabName, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
